@@ -47,7 +47,7 @@ namespace Zensaro.WorkflowFramework
             if (m_job != null)
             {
                 string message = string.Format(ExtractQCResource.JobExceptionDetails,
-                                                     MethodBase.GetCurrentMethod().Name, ExtractQCResource.JobInProcess,
+                                                     MethodBase.GetCurrentMethod().Name, "Error", ExtractQCResource.JobInProcess,
                                                      m_job.ID, m_job.AppID, m_job.WorkflowID, m_job.ExecutableName,
                                                      m_job.Status, m_job.JobParams, m_job.Description);
                 throw new Exception(message);
