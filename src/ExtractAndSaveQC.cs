@@ -165,14 +165,12 @@ namespace Zensaro.WorkflowFramework
                                             // Several data sources can share one result file, one
                                             // for each array file. The paths are collected in
                                             // first-seen order without duplicates, so each file is
-                                            // exported once. Contains is case-sensitive, while the
-                                            // grouping below ignores case, so "A.cychp" and
-                                            // "a.cychp" stay two entries here. Each of them then
-                                            // picks up both sets of array files.
+                                            // exported once. Like the grouping below, the check
+                                            // ignores case, so "A.cychp" and "a.cychp" are one entry.
                                             foreach (var dataSource in qcparam.dataSources)
                                             {
                                                 var chpFilePath = dataSource.dataSource;
-                                                if (!chpFilePaths.Contains(chpFilePath))
+                                                if (!chpFilePaths.Contains(chpFilePath, StringComparer.CurrentCultureIgnoreCase))
                                                 {
                                                     chpFilePaths.Add(chpFilePath);
                                                 }

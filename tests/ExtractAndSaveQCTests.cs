@@ -73,6 +73,7 @@ public class ExtractAndSaveQCTests : IDisposable
         string jobOrder = WriteJobOrder(history,
                                         new[] { "A.cychp", "results/A.cychp", "a1.arr" },
                                         new[] { "A.cychp", "results/A.cychp", "a2.arr" },
+                                        new[] { "a.cychp", "results/a.cychp", "a3.arr" },
                                         new[] { "B.cychp", "results/B.cychp", "b.arr" });
 
         Assert.Equal("Completed", Run(jobOrder));
@@ -87,7 +88,7 @@ public class ExtractAndSaveQCTests : IDisposable
             "B.cychp\tQC\tWaviness\t0.1\t",
         }, File.ReadAllLines(history));
         string[] reportA = File.ReadAllLines(InFolder("results/A.cychp.qcreport.txt"));
-        Assert.Equal(new[] { "ARR\t1\t" + InFolder("a1.arr"), "ARR\t2\t" + InFolder("a2.arr") }, reportA.Skip(4));
+        Assert.Equal(new[] { "ARR\t1\t" + InFolder("a1.arr"), "ARR\t2\t" + InFolder("a2.arr"), "ARR\t3\t" + InFolder("a3.arr") }, reportA.Skip(4));
         Assert.Equal("ARR\t1\t" + InFolder("b.arr"), File.ReadAllLines(InFolder("results/B.cychp.qcreport.txt")).Last());
     }
 
