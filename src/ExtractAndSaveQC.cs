@@ -26,6 +26,7 @@ namespace Zensaro.WorkflowFramework
         private JobStatus m_jobStatus;
         private bool m_continueProcessing;
         private ExecutionStatus m_completionStatus;
+        private readonly object m_completionStatusLock = new object();
         private Core.Common.ILogger m_Logger;
         private string m_statusMessage = null;
         public event JobStartedHandler JobStarted;
@@ -384,9 +385,13 @@ namespace Zensaro.WorkflowFramework
             JobEventArgs args = new JobEventArgs();
             // An abort wins over the worker's outcome. AbortJob only sets m_completionStatus and
             // m_continueProcessing, so the worker runs to the end and the job is then published as
-            // Aborted whatever the export result was.
-            if (m_completionStatus != ExecutionStatus.Aborted)
-                m_completionStatus = qcData.CompletionStatus;
+            // Aborted whatever the export result was. The lock keeps an abort from slipping in
+            // between the check and the assignment.
+            lock (m_completionStatusLock)
+            {
+                if (m_completionStatus != ExecutionStatus.Aborted)
+                    m_completionStatus = qcData.CompletionStatus;
+            }
 
             if (StatusProgressMessage != null)
             {
@@ -518,7 +523,10 @@ namespace Zensaro.WorkflowFramework
             // The running worker never checks this flag. The abort only changes the status that is
             // published at the end.
             m_continueProcessing = false;
-            m_completionStatus = ExecutionStatus.Aborted;
+            lock (m_completionStatusLock)
+            {
+                m_completionStatus = ExecutionStatus.Aborted;
+            }
         }
         /// <summary>
         /// The return value reports whether processing should go on, but the callers shown here
