@@ -90,12 +90,12 @@ namespace Zensaro.WorkflowFramework
             QCAnalysisData analysisData = new QCAnalysisData(jobOrderFile);
 
             // Setup a worker thread to call the run DLL engine:
-            Thread qcanalyszeThread = new Thread(analysisWorker_DoWork)
+            Thread qcAnalysisThread = new Thread(analysisWorker_DoWork)
             {
                 IsBackground = true
             };
 
-            qcanalyszeThread.Start(analysisData);
+            qcAnalysisThread.Start(analysisData);
         }
 
 
@@ -128,9 +128,9 @@ namespace Zensaro.WorkflowFramework
             
             try
             {
-                string k = qcData.JobOrderFile;
+                string jobOrderFile = qcData.JobOrderFile;
                 WorkflowStepReader reader = new WorkflowStepReader();
-                WorkflowStep workflowStep = reader.ReadWorkflowStep<QCMetricsParameter>(k);
+                WorkflowStep workflowStep = reader.ReadWorkflowStep<QCMetricsParameter>(jobOrderFile);
 
                 if (StatusProgressMessage != null)
                 {
@@ -296,7 +296,7 @@ namespace Zensaro.WorkflowFramework
                                 // A parameter set without parameters marks the job Failed but does
                                 // not stop the loop. A later QCMetricsParameter in another set can
                                 // set the status back to Completed.
-                                AddMessage(string.Format(ExtractQCResource.FileError, k));
+                                AddMessage(string.Format(ExtractQCResource.FileError, jobOrderFile));
                             }
                         }
                     }
@@ -316,7 +316,7 @@ namespace Zensaro.WorkflowFramework
                             StatusProgressMessage(this, args, messageEvent);
                         }
                         qcData.CompletionStatus = ExecutionStatus.Failed;
-                        AddMessage(string.Format(ExtractQCResource.FileError, k));
+                        AddMessage(string.Format(ExtractQCResource.FileError, jobOrderFile));
                     }
                 }
                 else
@@ -335,7 +335,7 @@ namespace Zensaro.WorkflowFramework
                         StatusProgressMessage(this, args, messageEvent);
                     }
                     qcData.CompletionStatus = ExecutionStatus.Failed;
-                    AddMessage(string.Format(ExtractQCResource.FileError, k));
+                    AddMessage(string.Format(ExtractQCResource.FileError, jobOrderFile));
                 }
             }
             catch (Exception ex)
