@@ -152,7 +152,7 @@ namespace Zensaro.WorkflowFramework
                     {
                         foreach (WSParameterSet set in workflowStep.ParameterSets)
                         {
-                            if ((set.Parameters) != null)
+                            if (set.Parameters != null)
                             {
                                 foreach (Object param in set.Parameters)
                                 {
@@ -192,8 +192,7 @@ namespace Zensaro.WorkflowFramework
                                                     resultCychpFile = dataSources[0].resultsFile;
                                                     for (int i = 0; i < dataSources.Count; i++)
                                                     {
-                                                        GenerateReportsDataSource gds = dataSources[i] as GenerateReportsDataSource;
-                                                        ARRFiles.Add(new KeyValuePair<int, string>(i + 1, gds.arrFile));
+                                                        ARRFiles.Add(new KeyValuePair<int, string>(i + 1, dataSources[i].arrFile));
                                                     }
                                                 }
 
@@ -546,9 +545,7 @@ namespace Zensaro.WorkflowFramework
         /// <param name="text">The text.</param>
         private void AddStatusProgressMessage(string messageType, string text)
         {
-            Message message;
-
-            message = new Message(messageType, text);
+            Message message = new Message(messageType, text);
 
 
             if (StatusProgressMessage != null)
