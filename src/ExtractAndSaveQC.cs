@@ -528,8 +528,7 @@ namespace Zensaro.WorkflowFramework
             }
         }
         /// <summary>
-        /// The return value reports whether processing should go on, but the callers shown here
-        /// ignore it.
+        /// The return value reports whether processing should go on, but the callers ignore it.
         /// </summary>
         private bool AddMessage(string message)
         {
